@@ -53,6 +53,12 @@ namespace MinoTia.Security.Tests
         }
 
         [Fact]
+        public void GetUserNameBySidAnswersNullWhereNoDirectoryAnswers()
+        {
+            Assert.Null(Utils.GetUserNameBySid("S-1-5-32-544"));
+        }
+
+        [Fact]
         public void UtilsCallsAreTracedOnEntryAndExit()
         {
             StringWriter output = new StringWriter();
