@@ -7,6 +7,10 @@ using System.Security.Cryptography.X509Certificates;
 using MinoTia.Security.Authentication;
 using Xunit;
 
+// The IWTrace switch reads the config file once, and reads nothing while another thread is loading it:
+// the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MinoTia.Security.Tests
 {
     public class UtilsTests
