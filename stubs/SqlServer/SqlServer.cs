@@ -207,9 +207,12 @@ namespace Stubs
             do
             {
                 header = reader.ReadBytes(8);
-                type = header.Length == 8 ? header[0] : (byte)0;
                 if (header.Length < 8)
+                {
+                    type = 0;
                     return null;
+                }
+                type = header[0];
                 byte[] body = reader.ReadBytes((header[2] << 8 | header[3]) - 8);
                 message.Write(body, 0, body.Length);
             }
