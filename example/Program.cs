@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 
@@ -24,8 +25,9 @@ namespace Example
                     return 0;
 
                 case "role":
+                    List<string> domains = Utils.GetDomains();
                     foreach (string name in input)
-                        Console.WriteLine(Utils.GetRoleFullName(name, Utils.GetDomains()));
+                        Console.WriteLine(Utils.GetRoleFullName(name, domains));
                     return 0;
 
                 case "cert":
