@@ -41,6 +41,22 @@ namespace MinoTia.Security.Tests
 
             Exception e = Assert.Throws<Exception>(() => Utils.InsertSuperUsers());
             Assert.Equal("SuperUsers role does not exist in the database!", e.Message);
+
+            // in the background the error is traced and ends the work, and the process goes on
+            StringWriter output = new StringWriter();
+            TextWriterTraceListener listener = new TextWriterTraceListener(output);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                Utils.StartInsertSuperUsers(TimeSpan.FromMilliseconds(200));
+                for (int i = 0; i < 100 && !output.ToString().Contains("Exit: MinoTia.Security.Authentication.Utils.InsertSuperUsersWrapper"); i++)
+                    Thread.Sleep(100);
+                Assert.Contains(e.Message, output.ToString());
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
         }
 
         [Fact]

@@ -232,6 +232,13 @@ namespace MinoTia.Security.Authentication
                         Thread.Sleep(delay);
                         Trace.WriteLine("-----------------------------------");
                     }
+                    catch (Exception ex)
+                    {
+                        hasErrors = true;
+                        Trace.WriteLine("----------Exception-------------");
+                        Trace.WriteLine(ex.Message);
+                        Trace.WriteLine("-----------------------------------");
+                    }
                 }
             }
             finally
