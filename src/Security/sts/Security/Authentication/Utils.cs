@@ -462,8 +462,11 @@ namespace MinoTia.Security.Authentication
 
             try
             {
-                if (ADAccounts.ContainsKey(userSid))
-                    return ADAccounts[userSid];
+                lock (ADAccounts)
+                {
+                    if (ADAccounts.ContainsKey(userSid))
+                        return ADAccounts[userSid];
+                }
       
 
 
@@ -523,7 +526,8 @@ namespace MinoTia.Security.Authentication
                 }
 
                 if (!string.IsNullOrEmpty(userName))
-                    ADAccounts.Add(userSid, userName);
+                    lock (ADAccounts)
+                        ADAccounts[userSid] = userName;
 
                
 
