@@ -13,9 +13,18 @@ namespace MinoTia.Security.Tests
     public class SuperUsersTests : IDisposable
     {
         private readonly SqlServer _server = new SqlServer(14331);
+        private readonly StringWriter _output = new StringWriter();
+        private readonly TextWriterTraceListener _listener;
+
+        public SuperUsersTests()
+        {
+            _listener = new TextWriterTraceListener(_output);
+            Trace.Listeners.Add(_listener);
+        }
 
         public void Dispose()
         {
+            Trace.Listeners.Remove(_listener);
             _server.Stop();
         }
 
@@ -43,45 +52,25 @@ namespace MinoTia.Security.Tests
             Assert.Equal("SuperUsers role does not exist in the database!", e.Message);
 
             // in the background the error is traced and ends the work, and the process goes on
-            StringWriter output = new StringWriter();
-            TextWriterTraceListener listener = new TextWriterTraceListener(output);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                Utils.StartInsertSuperUsers(TimeSpan.FromMilliseconds(200));
-                for (int i = 0; i < 100 && !output.ToString().Contains("Exit: MinoTia.Security.Authentication.Utils.InsertSuperUsersWrapper"); i++)
-                    Thread.Sleep(100);
-                Assert.Contains(e.Message, output.ToString());
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
+            Utils.StartInsertSuperUsers(TimeSpan.FromMilliseconds(200));
+            for (int i = 0; i < 100 && !_output.ToString().Contains("Exit: MinoTia.Security.Authentication.Utils.InsertSuperUsersWrapper"); i++)
+                Thread.Sleep(100);
+            Assert.Contains(e.Message, _output.ToString());
         }
 
         [Fact]
         public void StartInsertSuperUsersRetriesUntilTheDatabaseAnswers()
         {
             _server.UserRoles.Add(("S-1-5-21-1", SqlServer.SuperUsersId));
-            StringWriter output = new StringWriter();
-            TextWriterTraceListener listener = new TextWriterTraceListener(output);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                Utils.StartInsertSuperUsers(TimeSpan.FromMilliseconds(200));
-                for (int i = 0; i < 100 && !output.ToString().Contains("SQLException"); i++)
-                    Thread.Sleep(100);
-                Assert.Contains("SQLException", output.ToString());
+            Utils.StartInsertSuperUsers(TimeSpan.FromMilliseconds(200));
+            for (int i = 0; i < 100 && !_output.ToString().Contains("SQLException"); i++)
+                Thread.Sleep(100);
+            Assert.Contains("SQLException", _output.ToString());
 
-                _server.Start();
-                for (int i = 0; i < 100 && _server.UserRoles.Count > 0; i++)
-                    Thread.Sleep(100);
-                Assert.Empty(_server.UserRoles);
-            }
-            finally
-            {
-                Trace.Listeners.Remove(listener);
-            }
+            _server.Start();
+            for (int i = 0; i < 100 && _server.UserRoles.Count > 0; i++)
+                Thread.Sleep(100);
+            Assert.Empty(_server.UserRoles);
         }
     }
 }
