@@ -53,7 +53,7 @@ namespace MinoTia.Security.Tests
 
             // in the background the error is traced and ends the work, and the process goes on
             Utils.StartInsertSuperUsers(TimeSpan.FromMilliseconds(200));
-            for (int i = 0; i < 100 && !_output.ToString().Contains("Exit: MinoTia.Security.Authentication.Utils.InsertSuperUsersWrapper"); i++)
+            for (int i = 0; i < 100 && !_output.ToString().Contains(e.Message); i++)
                 Thread.Sleep(100);
             Assert.Contains(e.Message, _output.ToString());
         }
