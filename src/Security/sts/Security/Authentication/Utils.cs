@@ -216,17 +216,17 @@ namespace MinoTia.Security.Authentication
                 if (target != null && target is TimeSpan)
                     delay = (TimeSpan)target;
 
-                bool hasErrors = false;
-                while (!hasErrors)
+                bool done = false;
+                while (!done)
                 {
                     try
                     {
                         Utils.InsertSuperUsers();
-                        hasErrors = true;
+                        done = true;
                     }
                     catch (SqlException ex)
                     {
-                        hasErrors = false;
+                        done = false;
                         Trace.WriteLine("----------SQLException-------------");
                         Trace.WriteLine(ex.Message);
                         Thread.Sleep(delay);
@@ -234,7 +234,7 @@ namespace MinoTia.Security.Authentication
                     }
                     catch (Exception ex)
                     {
-                        hasErrors = true;
+                        done = true;
                         Trace.WriteLine("----------Exception-------------");
                         Trace.WriteLine(ex.Message);
                         Trace.WriteLine("-----------------------------------");
