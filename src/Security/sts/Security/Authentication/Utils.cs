@@ -163,7 +163,7 @@ namespace MinoTia.Security.Authentication
                 string superUsersName = ConfigurationManager.ServiceAppSettings["su"];
                 List<string> superUsers = new List<string>();
                 if (superUsersName != null)
-                    superUsers.AddRange(superUsersName.ToLower().Split(","[0]));
+                    superUsers.AddRange(superUsersName.ToLower().Split(','));
 
                 // first get the role id:
                 Guid roleId = GetRoleId(SuperUserRoleName);
@@ -509,7 +509,7 @@ namespace MinoTia.Security.Authentication
 
                         StringBuilder builder = new StringBuilder();
 
-                        foreach (string dc in distinguishedName.Split(","[0]))
+                        foreach (string dc in distinguishedName.Split(','))
                         {
                             if (dc.StartsWith("DC="))
                             {
