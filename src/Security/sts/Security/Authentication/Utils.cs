@@ -79,8 +79,7 @@ namespace MinoTia.Security.Authentication
                 try
                 {
                     Forest forest = Forest.GetCurrentForest();
-                    DomainCollection forestDomainsCollection = forest.Domains;
-                    foreach (Domain domain in forestDomainsCollection)
+                    foreach (Domain domain in forest.Domains)
                         domains.Add(domain.Name);
 
                 }
